@@ -290,10 +290,18 @@ namespace Gold_Manager
                             }
 
                             // An update is needed when bits 8 or 12 were set, or when
-                            // CharacterUpdated wrote local values back over the received coppers.
+                            // CharacterUpdated wrote local values back over the received coppers
+                            // or a locally known guild into the packet.
                             needUpdate |= (res & ((1 << 8) + (1 << 12))) != 0 || 
                                           mainData.CharacterCoppers != ch.Copers || 
-                                          (ch.Guild != null && !(mainData.GuildCoppers == ch.Guild.Coppers) );
+                                          (ch.Guild != null && !(mainData.GuildCoppers == ch.Guild.Coppers) ) ||
+                                          (ch.Guild == null && mainData.GuildbankIsOpen);
+
+                            // Локальные данные, взятые в пакет, возвращаются в полученную AllData
+                            ch.Copers = mainData.CharacterCoppers;
+                            ch.UpdateTS = mainData.CharacterUpdateTS;
+                            ch.Guild = mainData.GuildbankIsOpen ? new GuildInfo { Name = mainData.GuildName, Coppers = mainData.GuildCoppers } : null;
+                            ch.GuildUpdateTS = mainData.GuildUpdateTS;
                         });
                     });
                 });

@@ -18,10 +18,10 @@ namespace Gold_Manager
         public static T Deserealize<T>(string fileName)
         {
             var mySerializer = new XmlSerializer(typeof(T));
-            Stream stream = new FileStream(fileName, FileMode.Open);
-            T res = (T)mySerializer.Deserialize(stream);
-            stream.Close();
-            return res;
+            using (Stream stream = new FileStream(fileName, FileMode.Open))
+            {
+                return (T)mySerializer.Deserialize(stream);
+            }
         }
         
         public static string SerealizeToString<T>(T obj)

@@ -20,7 +20,8 @@ namespace Gold_Manager.NET
         {
             try
             {
-                DnsEndPoint destEp = new DnsEndPoint(GlobalSet.Settings.serverIP.Trim(), _port, AddressFamily.InterNetwork);
+                // IPv4-адрес хоста: Mono не соединяется по DnsEndPoint
+                IPEndPoint destEp = new IPEndPoint(Dns.GetHostAddresses(GlobalSet.Settings.serverIP.Trim()).First(a => a.AddressFamily == AddressFamily.InterNetwork), _port);
                 _serverSocket = new Socket(destEp.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
                 _serverSocket.ReceiveTimeout = 3000;
                 _serverSocket.Connect(destEp, 1500);
