@@ -623,7 +623,9 @@ namespace Gold_Manager
                                     GuildUpdate(mainData);
                                 }
 
-                                if (text != 0 && ((text ^ 256) != 0 || (text ^ 4096) != 0))
+                                // 256 alone: only the stored email was written into the packet,
+                                // nothing changed locally.
+                                if (text != 0 && (text ^ 256) != 0)
                                 {
                                     isNewData = true;
                                 }

@@ -244,6 +244,7 @@ namespace Gold_Manager
             // 
             this.copyItem.Name = "copyItem";
             this.copyItem.ShortcutKeys = System.Windows.Forms.Keys.Control | System.Windows.Forms.Keys.C;
+            this.copyItem.ShowShortcutKeys = false;
             this.copyItem.Text = "Копировать (Ctrl + C)";
             this.copyItem.Click += new System.EventHandler(this.copyItem_Click);
             // 
@@ -519,8 +520,9 @@ namespace Gold_Manager
         //Серверы с персонажами текущей фракции
         void ShowData()
         {
-            allianceItem.Checked = gm.CurFraction == Factions.Alliance;
-            hordeItem.Checked = gm.CurFraction == Factions.Horde;
+            //Текущая фракция выделена жирным
+            allianceItem.Font = new Font(menuStrip1.Font, gm.CurFraction == Factions.Alliance ? FontStyle.Bold : FontStyle.Regular);
+            hordeItem.Font = new Font(menuStrip1.Font, gm.CurFraction == Factions.Horde ? FontStyle.Bold : FontStyle.Regular);
 
             string selected = serversLv.SelectedItems.Count > 0 ? serversLv.SelectedItems[0].Text : null;
             serversLv.BeginUpdate();

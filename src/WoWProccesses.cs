@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 
@@ -14,7 +15,16 @@ namespace Gold_Manager
 
                 foreach (Process p in Process.GetProcesses())
                 {
-                    string procName = p.ProcessName.ToLower();
+                    string procName;
+                    try
+                    {
+                        procName = p.ProcessName.ToLower();
+                    }
+                    catch (InvalidOperationException)
+                    {
+                        // Процесс уже завершился: Mono читает имя после снимка списка
+                        continue;
+                    }
                     string procNumber = procName.Replace("wow", "");
 
                     // Accepts names starting with "wow" whose remainder, once every "wow" is

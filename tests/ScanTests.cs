@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Threading;
 using Gold_Manager;
 using Xunit;
 using static GoldManager.Tests.Helpers;
@@ -33,6 +34,13 @@ namespace GoldManager.Tests
                 wow.StandardInput.WriteLine("coppers 700000");
                 wow.StandardInput.Flush();
                 WaitFor(() => ch.Copers == 700000);
+
+                // Сохраненный e-mail, записанный в пакет, - не новые данные
+                acc.BNetIdEmail.Email = "hero@mail.test";
+                Thread.Sleep(1500);
+                updates = 0;
+                Thread.Sleep(2500);
+                Assert.Equal(0, updates);
             }
             finally
             {
