@@ -179,6 +179,7 @@ namespace Gold_Manager
             this.serversLv.TabIndex = 0;
             this.serversLv.View = System.Windows.Forms.View.Details;
             this.serversLv.SelectedIndexChanged += new System.EventHandler(this.serversLv_SelectedIndexChanged);
+            this.serversLv.KeyDown += new System.Windows.Forms.KeyEventHandler(this.list_KeyDown);
             // 
             // serverCol
             // 
@@ -204,6 +205,7 @@ namespace Gold_Manager
             this.accountsLv.Name = "accountsLv";
             this.accountsLv.TabIndex = 0;
             this.accountsLv.View = System.Windows.Forms.View.Details;
+            this.accountsLv.KeyDown += new System.Windows.Forms.KeyEventHandler(this.list_KeyDown);
             // 
             // accountCol
             // 
@@ -243,8 +245,6 @@ namespace Gold_Manager
             // copyItem
             // 
             this.copyItem.Name = "copyItem";
-            this.copyItem.ShortcutKeys = System.Windows.Forms.Keys.Control | System.Windows.Forms.Keys.C;
-            this.copyItem.ShowShortcutKeys = false;
             this.copyItem.Text = "Копировать (Ctrl + C)";
             this.copyItem.Click += new System.EventHandler(this.copyItem_Click);
             // 
@@ -299,10 +299,6 @@ namespace Gold_Manager
             Location = GlobalSet.Settings.windowSet.Location;
             Size = GlobalSet.Settings.windowSet.Size;
             splitContainer1.SplitterDistance = GlobalSet.Settings.windowSet.SplitterDistance;
-            if (GlobalSet.Settings.startMinimized)
-            {
-                WindowState = FormWindowState.Minimized;
-            }
 
             autoStartItem.Checked = GlobalSet.Settings.autoStart;
             startMinimizedItem.Checked = GlobalSet.Settings.startMinimized;
@@ -340,6 +336,12 @@ namespace Gold_Manager
 
         private void MainForm_Load(object sender, EventArgs e)
         {
+            //После показа окна: раньше Mono не сворачивает
+            if (GlobalSet.Settings.startMinimized)
+            {
+                BeginInvoke((Action)(() => WindowState = FormWindowState.Minimized));
+            }
+
             StartExchange();
 
             if (GlobalSet.Settings.checkUpdates)
@@ -623,7 +625,21 @@ namespace Gold_Manager
 
         private void copyItem_Click(object sender, EventArgs e)
         {
-            var lines = MenuList.SelectedItems.Cast<ListViewItem>()
+            Copy(MenuList);
+        }
+
+        private void list_KeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.KeyData == (Keys.Control | Keys.C))
+            {
+                Copy((ListView)sender);
+            }
+        }
+
+        //Выбранные строки с золотом - в буфер обмена
+        void Copy(ListView list)
+        {
+            var lines = list.SelectedItems.Cast<ListViewItem>()
                 .Select(item => string.Join("\t", item.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text.Trim()).Where(s => s != "")));
             string text = string.Join(Environment.NewLine, lines);
             if (text != "")

@@ -71,10 +71,13 @@ namespace Gold_Manager
             WebRequest.DefaultWebProxy = null;
             var request = (HttpWebRequest)WebRequest.Create(server + file);
             request.Timeout = 5000;
-            var response = (HttpWebResponse)request.GetResponse();
-            var sr = new StreamReader(response.GetResponseStream(), Encoding.UTF8);
-            string line = sr.ReadToEnd().Trim();
-            return line;
+            // Ответ закрывается: иначе соединение занято и следующие запросы к серверу ждут
+            using (var response = (HttpWebResponse)request.GetResponse())
+            {
+                var sr = new StreamReader(response.GetResponseStream(), Encoding.UTF8);
+                string line = sr.ReadToEnd().Trim();
+                return line;
+            }
         }
 
         //Размер всех файлов для закачки

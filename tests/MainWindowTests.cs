@@ -69,6 +69,38 @@ namespace GoldManager.Tests
         }
 
         [Fact]
+        public void CopyAndEditEmailItemsWorkOnTheSelectedRow()
+        {
+            FreshSettings();
+            DateTime now = DateTime.Now;
+            var gm = new GM { AllData = NewData(now, "id", "WoW1", "S", NewCharacter("A", Factions.Alliance, 1000000, now)) };
+            MainForm form = ShowForm(gm);
+            var accounts = Field<ListView>(form, "accountsLv");
+            accounts.Items[2].Selected = true;
+            Field<ToolStripMenuItem>(form, "copyItem").PerformClick();
+            Assert.Equal("A\t100", Clipboard.GetText());
+
+            accounts.Items[2].Selected = false;
+            accounts.Items[0].Selected = true;
+            // Диалог модальный: e-mail вводит таймер, Enter закрывает
+            var timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += (s, e) =>
+            {
+                BNetToEmaulOne editor = Application.OpenForms.OfType<BNetToEmaulOne>().FirstOrDefault();
+                if (editor == null)
+                    return;
+                timer.Stop();
+                Field<TextBox>(editor, "Emailtb").Text = "a@b";
+                typeof(BNetToEmaulOne).GetMethod("Emailtb_KeyUp", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(editor, new object[] { null, new KeyEventArgs(Keys.Return) });
+            };
+            timer.Start();
+            Field<ToolStripMenuItem>(form, "editEmailItem").PerformClick();
+            WaitFor(() => Rows(accounts)[0] == "a@b 100");
+            Assert.Equal("a@b", XmlHealper.Deserealize<AllData>(MainForm.DataFile).Accounts[0].BNetIdEmail.Email);
+            form.Close();
+        }
+
+        [Fact]
         public void LoadSettingsFallsBackToDefaultsAndReadsSavedOnes()
         {
             Thread.CurrentThread.CurrentUICulture = CultureInfo.InvariantCulture;

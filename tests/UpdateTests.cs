@@ -49,6 +49,9 @@ namespace GoldManager.Tests
                     {
                         HttpListenerContext context = listener.GetContext();
                         byte[] body = Encoding.UTF8.GetBytes(served);
+                        // HTTP/1.0, как python -m http.server: незакрытый ответ держит соединение
+                        context.Response.ProtocolVersion = HttpVersion.Version10;
+                        context.Response.ContentLength64 = body.Length;
                         context.Response.OutputStream.Write(body, 0, body.Length);
                         context.Response.Close();
                     }
@@ -64,6 +67,7 @@ namespace GoldManager.Tests
                 MainForm form = ShowForm(new GM { AllData = new AllData() });
                 WaitFor(() => Field<ToolStripMenuItem>(form, "updateItem").Enabled);
                 form.Close();
+                Assert.False(Updater.IsLastVersion(version));
 
                 served = version;
                 Assert.True(Updater.IsLastVersion(version));
