@@ -636,10 +636,8 @@ namespace Gold_Manager
                             BuildError();
                         }
                     }
-                    catch
-                    {
-                        isNewData = false;
-                    }
+                    // Ошибка одного клиента не отменяет новые данные других
+                    catch { }
                 }
 
                 if(isNewData)

@@ -12,8 +12,8 @@ namespace Gold_Manager
 {
     class Updater
     {
-        private static string ServerMain = "http://updates.example/GoldManager/";
-        private static string ServerMirror = "http://mirror.example/GoldManager/";
+        private static string ServerMain = "https://updates.example/GoldManager/";
+        private static string ServerMirror = "https://mirror.example/GoldManager/";
         private static string MainModule = "GoldManager.exe";
 
         private static  string CurrentServer = ServerMain;
@@ -167,6 +167,8 @@ namespace Gold_Manager
         {
             if (FilesToUpdate.Count != 0)
             {
+                НомерФайла = 0;
+                TotalDownload = 0;
                 wClient = new WebClient();
                 wClient.DownloadDataCompleted += new DownloadDataCompletedEventHandler(wClient_DownloadDataCompleted);
                 wClient.DownloadProgressChanged +=new DownloadProgressChangedEventHandler(wClient_DownloadProgressChanged);
@@ -296,9 +298,9 @@ namespace Gold_Manager
                 {
                     Directory.CreateDirectory(dir);
                 }
-                if (File.Exists(dir + @"\_" + FilesToUpdate[НомерФайла].Name))
+                if (File.Exists(dir + @"\_" + Path.GetFileName(FilesToUpdate[НомерФайла].Name)))
                 {
-                    File.Delete(dir + @"\_" + FilesToUpdate[НомерФайла].Name);
+                    File.Delete(dir + @"\_" + Path.GetFileName(FilesToUpdate[НомерФайла].Name));
                 }
             }
             else

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Text;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Windows.Forms;
 using System.Runtime.InteropServices;
@@ -87,8 +88,9 @@ namespace Gold_Manager
 
         ~MemoryReader()
         {
-            _process.Close();
-            _process.Dispose();
+            // Процесс не открыт, если OpenProcess не дошел до конца
+            _process?.Close();
+            _process?.Dispose();
             _hProcess = IntPtr.Zero;
         }
 
@@ -106,14 +108,16 @@ namespace Gold_Manager
         public byte[] Read(long offset, Int32 length)
         {
             byte[] buff = new byte[length];
-            ReadProcessMemory(_hProcess, offset, buff, new IntPtr(length), IntPtr.Zero);
+            if (!ReadProcessMemory(_hProcess, offset, buff, new IntPtr(length), IntPtr.Zero))
+                throw new Win32Exception(Marshal.GetLastWin32Error());
             return buff;
         }
 
         public string ReadUtf8String(long offset, uint maxLen)
         {
             byte[] buff = new byte[maxLen];
-            ReadProcessMemory(_hProcess, offset, buff, new IntPtr(buff.Length), IntPtr.Zero);
+            if (!ReadProcessMemory(_hProcess, offset, buff, new IntPtr(buff.Length), IntPtr.Zero))
+                throw new Win32Exception(Marshal.GetLastWin32Error());
             return Encoding.UTF8.GetString(buff.TakeWhile(ret => ret != 0).ToArray());
         }
 
@@ -142,7 +146,8 @@ namespace Gold_Manager
             int byteCount = Marshal.SizeOf(type);
 
             var readBytes = new byte[byteCount];
-            ReadProcessMemory(_hProcess, dwAddress, readBytes, new IntPtr(readBytes.Length), IntPtr.Zero);
+            if (!ReadProcessMemory(_hProcess, dwAddress, readBytes, new IntPtr(readBytes.Length), IntPtr.Zero))
+                throw new Win32Exception(Marshal.GetLastWin32Error());
 
             var handle = GCHandle.Alloc(readBytes, GCHandleType.Pinned);
             var structure = (T)Marshal.PtrToStructure(handle.AddrOfPinnedObject(), typeof(T));

@@ -1,3 +1,5 @@
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using Gold_Manager;
@@ -17,8 +19,13 @@ namespace GoldManager.Tests
             GM.NeedUpdate += () => updates++;
             GM.BuildError += () => { };
             var wow = StartWow("wow", "1111#1", "WoW1", "Realm1", "Hero", "2", "500000");
+            Process other = null;
             try
             {
+                // Клиент, чья память не читается, идет в списке после первого и не гасит его новые данные
+                string unreadable = Path.Combine(Path.GetTempPath(), "wow3");
+                File.Copy("/bin/sleep", unreadable, true);
+                other = Process.Start(unreadable, "60");
                 gm.Start();
                 WaitFor(() => gm.AllData.Accounts.Exists(a => a.BNetIdEmail.BNetId == "1111#1"));
                 Account acc = gm.AllData.Accounts.Find(a => a.BNetIdEmail.BNetId == "1111#1");
@@ -45,6 +52,7 @@ namespace GoldManager.Tests
             finally
             {
                 wow.Kill();
+                other?.Kill();
             }
         }
 

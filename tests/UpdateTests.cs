@@ -59,7 +59,12 @@ namespace GoldManager.Tests
                 }
             }) { IsBackground = true }.Start();
             foreach (string name in new[] { "ServerMain", "ServerMirror", "CurrentServer" })
-                typeof(Updater).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, "http://127.0.0.1:8777/");
+            {
+                FieldInfo server = typeof(Updater).GetField(name, BindingFlags.NonPublic | BindingFlags.Static);
+                // Программа и ее файлы скачиваются только по HTTPS
+                Assert.StartsWith("https://", (string)server.GetValue(null));
+                server.SetValue(null, "http://127.0.0.1:8777/");
+            }
             try
             {
                 FreshSettings();

@@ -82,9 +82,10 @@ namespace Gold_Manager.NET
 
                     connectionInfo.Thread = new Thread(ProcessConnection);
                     connectionInfo.Thread.IsBackground = true;
-                    connectionInfo.Thread.Start(connectionInfo);
+                    // В список до запуска: короткое соединение удаляет себя, уже будучи в нем
                     lock (_connections)
                         _connections.Add(connectionInfo);
+                    connectionInfo.Thread.Start(connectionInfo);
             }
         }
 
