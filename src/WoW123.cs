@@ -115,9 +115,7 @@ namespace Gold_Manager
 
         public string ReadUtf8String(long offset, uint maxLen)
         {
-            byte[] buff = new byte[maxLen];
-            if (!ReadProcessMemory(_hProcess, offset, buff, new IntPtr(buff.Length), IntPtr.Zero))
-                throw new Win32Exception(Marshal.GetLastWin32Error());
+            byte[] buff = Read(offset, (int)maxLen);
             return Encoding.UTF8.GetString(buff.TakeWhile(ret => ret != 0).ToArray());
         }
 
@@ -145,9 +143,7 @@ namespace Gold_Manager
 
             int byteCount = Marshal.SizeOf(type);
 
-            var readBytes = new byte[byteCount];
-            if (!ReadProcessMemory(_hProcess, dwAddress, readBytes, new IntPtr(readBytes.Length), IntPtr.Zero))
-                throw new Win32Exception(Marshal.GetLastWin32Error());
+            var readBytes = Read(dwAddress, byteCount);
 
             var handle = GCHandle.Alloc(readBytes, GCHandleType.Pinned);
             var structure = (T)Marshal.PtrToStructure(handle.AddrOfPinnedObject(), typeof(T));
