@@ -1,5 +1,5 @@
 /* Stand-in for the game client, for trying the program and its tests on Linux. Built as an
- * executable named wow: it lays out at its own base plus the addresses of Addresses (WoW123.cs)
+ * executable named wow: it lays out at its own base plus the addresses of Addresses (MemoryReader.cs)
  * the values that Game reads, and changes one when a line "field value" comes on its standard
  * input, so that a running client's gold can change.
  * Usage: wow BNETID WOWACCOUNT REALM CHARACTER FACTIONTEMPLATE COPPERS [GUILD GUILDCOPPERS BANKOPEN]
