@@ -29,9 +29,9 @@ namespace Gold_Manager
 
         public bool IsInGame => Reader.ReadByte(Base + Addresses.GameState) != 0 && Reader.ReadByte(Base + Addresses.IsLoadingOrConnecting) == 0;
 
-        public string BNetId => ReadString(Base + Addresses.WowAccount1);
+        public string BNetId => ReadString(Base + Addresses.BNetId);
 
-        public string WowAccount => ReadString(Base + Addresses.WowAccount2);
+        public string WowAccount => ReadString(Base + Addresses.WowAccount);
 
         public string Realm => ReadString(Reader.ReadInt64(Base + Addresses.RealmName) + Addresses.RealmNameOff);
 

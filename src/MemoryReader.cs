@@ -12,9 +12,9 @@ namespace Gold_Manager
     //Содержит адреса памяти
     public static class Addresses
     {
-        //Имя аккаунта (интересуют два значения подряд)
-        public static long WowAccount1 = 0x275B980;
-        public static long WowAccount2 = 0x27BD5D0;
+        //BNet ID и имя аккаунта WoW
+        public static long BNetId = 0x275B980;
+        public static long WowAccount = 0x27BD5D0;
 
         //Реалм
         public static long RealmName = 0x256D9B0;
