@@ -20,7 +20,7 @@ namespace Gold_Manager
             _memory.SetPID(pid);
         }
 
-        MemoryReader Reader => _memory.process;
+        MemoryReader Reader => _memory.reader;
         long Base => _memory.BaseAddress;
 
         string ReadString(long address) => Reader.ReadUtf8String(address, 64);

@@ -4,28 +4,28 @@ namespace Gold_Manager
 {
     class Memory
     {
-        public MemoryReader process;
+        public MemoryReader reader;
         public Int64 BaseAddress;
 
         public Memory()
         {
-            this.process = new MemoryReader();
+            this.reader = new MemoryReader();
         }
 
         public void SetPID(int ProcessID)
         {
-            this.process.OpenProcess(ProcessID);
-            this.BaseAddress = this.process.Base;
+            this.reader.OpenProcess(ProcessID);
+            this.BaseAddress = this.reader.Base;
         }
 
         public void Dispose()
         {
-            this.process.Dispose();
+            this.reader.Dispose();
         }
 
         public void Close()
         {
-            this.process.Close();
+            this.reader.Close();
         }
 
     }
