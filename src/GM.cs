@@ -614,18 +614,18 @@ namespace Gold_Manager
                                     dt
                                 );
 
-                                int text = CharacterUpdated(mainData);
+                                int res = CharacterUpdated(mainData);
 
                                 // A guild change taken from this client is pushed to the other
                                 // characters of that guild.
-                                if ((text & (1 << 4)) != 0)
+                                if ((res & (1 << 4)) != 0)
                                 {
                                     GuildUpdate(mainData);
                                 }
 
                                 // 256 alone: only the stored email was written into the packet,
                                 // nothing changed locally.
-                                if (text != 0 && (text ^ 256) != 0)
+                                if (res != 0 && (res ^ 256) != 0)
                                 {
                                     isNewData = true;
                                 }

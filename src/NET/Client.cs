@@ -92,8 +92,8 @@ namespace Gold_Manager.NET
 
                 // сериализация данных
                 allData.LocalTime = DateTime.Now;
-                byte[] сlientPackSrer = XmlHealper.Serealize<AllData>(allData);
-                NETMessage netMessage = new NETMessage(сlientPackSrer.Length);
+                byte[] allDataBytes = XmlHealper.Serealize<AllData>(allData);
+                NETMessage netMessage = new NETMessage(allDataBytes.Length);
 
                 // отправляем длину сообщения
                 byte[] send_data = XmlHealper.Serealize<NETMessage>(netMessage);
@@ -108,7 +108,7 @@ namespace Gold_Manager.NET
                     if (netMessage.Type == NETMessage.NETMessageType.WaitData)
                     {
                         // отправляем данные (Data)
-                        _serverSocket.Send(сlientPackSrer);
+                        _serverSocket.Send(allDataBytes);
                     }
                     else
                         return;

@@ -122,10 +122,10 @@ namespace Gold_Manager.NET
                             }
                             while (total < res.Length);
 
-                            AllData alD = RecieveData(XmlHealper.Deserealize<AllData>(lb.ToArray()));
-                            if (alD != null)
+                            AllData allData = RecieveData(XmlHealper.Deserealize<AllData>(lb.ToArray()));
+                            if (allData != null)
                             {
-                                byte[] bytes = XmlHealper.Serealize(alD);
+                                byte[] bytes = XmlHealper.Serealize(allData);
                                 info.Socket.Send(XmlHealper.Serealize(new NETMessage(bytes.Length)));
 
                                 buffer = new byte[buffer_size];
