@@ -2,8 +2,8 @@ namespace Gold_Manager.Properties {
     /// <summary>
     ///   Класс ресурса со строгой типизацией для поиска локализованных строк и пр.
     /// </summary>
-    // Этот класс создан automatically средством StronglyTypedResourceBuilder
-    // класс с помощью таких средств, как ResGen или Visual Studio.
+    // Этот класс создан автоматически классом StronglyTypedResourceBuilder
+    // с помощью такого средства, как ResGen или Visual Studio.
     // Чтобы добавить или удалить член, измените файл .ResX, а затем перезапустите ResGen
     // с параметром /str или перестройте свой проект VS.
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "4.0.0.0")]
