@@ -139,9 +139,7 @@ namespace Gold_Manager
         public T ReadStruct<T>(long dwAddress)
             where T : struct
         {
-            Type type = typeof(T);
-
-            int byteCount = Marshal.SizeOf(type);
+            int byteCount = Marshal.SizeOf(typeof(T));
 
             var readBytes = Read(dwAddress, byteCount);
 

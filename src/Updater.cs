@@ -75,8 +75,7 @@ namespace Gold_Manager
             using (var response = (HttpWebResponse)request.GetResponse())
             {
                 var sr = new StreamReader(response.GetResponseStream(), Encoding.UTF8);
-                string line = sr.ReadToEnd().Trim();
-                return line;
+                return sr.ReadToEnd().Trim();
             }
         }
 
@@ -311,7 +310,7 @@ namespace Gold_Manager
                 }
             }
 
-            string address = CurrentServer + FilesToUpdate[НомерФайла].Name; ;
+            string address = CurrentServer + FilesToUpdate[НомерФайла].Name;
             Uri uri = new Uri(address);
             wClient.DownloadDataAsync(uri);
 
@@ -322,7 +321,7 @@ namespace Gold_Manager
 
         private static void wClient_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
-            ProgressGhangedTotal((int)(((int)TotalDownload + e.BytesReceived) * 100 / TotalFilesSize));
+            ProgressGhangedTotal((int)((TotalDownload + e.BytesReceived) * 100 / TotalFilesSize));
         }
     }
 }

@@ -30,8 +30,7 @@ namespace Gold_Manager
             MemoryStream ms = new MemoryStream();
             mySerializer.Serialize(ms, obj);
             ms.Close();
-            string res = Encoding.UTF8.GetString(ms.ToArray());
-            return res;
+            return Encoding.UTF8.GetString(ms.ToArray());
         }
 
         public static byte[] Serealize<T>(T obj)
