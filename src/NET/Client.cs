@@ -45,7 +45,7 @@ namespace Gold_Manager.NET
             else
             {
                 socket.Close();
-                throw new SocketException(10060); // timed out
+                throw new SocketException((int)SocketError.TimedOut);
             }
         }
 
